@@ -1,0 +1,8 @@
+namespace MelleMex
+{
+    class MySettings
+    {
+        public string Email;
+        public string AccountID;
+    }
+}
