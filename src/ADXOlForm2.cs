@@ -156,7 +156,7 @@ namespace MelleMex
             this.buttonMultiSend.Name = "buttonMultiSend";
             this.buttonMultiSend.Size = new System.Drawing.Size(75, 23);
             this.buttonMultiSend.TabIndex = 2;
-            this.buttonMultiSend.Text = "Send to all";
+            this.buttonMultiSend.Text = "Send to due";
             this.buttonMultiSend.Click += new System.EventHandler(this.buttonMultiSend_Click);
             // 
             // ADXOlForm2

@@ -73,6 +73,8 @@ namespace MelleMex.Tests
             Assert.Contains("Stage: Prospect", Control<Label>(form, "labelSender").Text);
             OutlookHost.Program.Run(app, "select 2");
             Assert.Equal("nobody@example.com is not tracked", Control<Label>(form, "labelSender").Text);
+            Control<Button>(form, "buttonHistory").PerformClick();
+            Assert.Single(Application.OpenForms.OfType<FormMultiSend>());
         }
     }
 }
