@@ -7,7 +7,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Windows.Forms;
 using Outlook = Microsoft.Office.Interop.Outlook;
 
 namespace MelleMex

@@ -156,8 +156,8 @@ namespace AddinExpress.OL
     public enum ADXOlExplorerItemTypes { MailItem }
     public enum ADXOlExplorerLayout { Unknown, FormRegion }
     public enum ADXOlInspectorItemTypes { MailReadAfterSend }
-    public enum ADXOlInspectorLayout { Unknown, FormRegion }
-    public enum ADXOlInspectorMode { Unknown, New }
+    public enum ADXOlInspectorLayout { FormRegion }
+    public enum ADXOlInspectorMode { New }
 
     public class ADXOlForm : Form
     {
