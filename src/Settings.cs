@@ -97,8 +97,8 @@ namespace MelleMex
             }
             catch
             {
-                // Any IO or permission error lands here. Load then returns with Items cleared and
-                // nothing read, and Save writes nothing; the caller gets no error.
+                // Any IO or permission error lands here. Load then returns with the lists cleared
+                // and nothing read, and Save writes nothing; the caller gets no error.
                 return false;
             }
             return true;
@@ -108,11 +108,13 @@ namespace MelleMex
         /// Walks the direct children of the root and dispatches on the section names Profile,
         /// Tracked and Stages, compared without regard to case; other sections are ignored. A
         /// malformed file makes doc.Load throw, and since only CheckFile catches errors, that
-        /// exception reaches the caller after Items has already been cleared.
+        /// exception reaches the caller after the lists have already been cleared.
         /// </summary>
         public void Load()
         {
             this.Items.Clear();
+            this.Tracked.Clear();
+            this.Stage.Clear();
             if (this.CheckFile())
             {
                 XmlDocument doc = new XmlDocument();

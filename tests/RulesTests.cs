@@ -23,6 +23,8 @@ namespace MelleMex.Tests
             MyStage stage = loaded.GetStage(new MyStage { StageID = "a1" });
             Assert.Equal(new[] { "Lead", "A1", "3", "14", "2" }, new[] { stage.Stage, stage.StageID, stage.StageContact, stage.StageLength, stage.StageNext });
 
+            // A second Load, as each form region's start does, reads the file again without duplicates.
+            loaded.Load();
             loaded.Add(new MySettings { Email = "ME@example.com", AccountID = "7" });
             loaded.AddTracked(new MyTracked { Email = "ANNA@example.org" });
             loaded.AddStage(new MyStage { StageID = "a1" });
