@@ -251,6 +251,10 @@ namespace MelleMex
 
         private static string getErrors(List<webJson> answer)
         {
+            if (answer == null)
+            {
+                return "The service gave no answer.";
+            }
             if (answer.Count > 0 && !string.IsNullOrEmpty(answer[0].errors))
             {
                 return answer[0].errors;

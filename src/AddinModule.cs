@@ -434,7 +434,7 @@ namespace MelleMex {
                           newMail.HTMLBody = newMail.HTMLBody.Replace("%%FNAME%%", names[0]);
                         }
                         if (newMail.HTMLBody.Contains("%%LNAME%%")) {
-                          string lName = t.ContactName.Replace(names[0] + " ", "");
+                          string lName = names.Length > 1 ? t.ContactName.Replace(names[0] + " ", "") : "";
                           newMail.HTMLBody = newMail.HTMLBody.Replace("%%LNAME%%", lName);
                         }
 
@@ -448,7 +448,7 @@ namespace MelleMex {
                         string webResponse = wpr.GetResponse();
                         webJson sp_return = Newtonsoft.Json.JsonConvert.DeserializeObject<webJson>(webResponse);
 
-                        if (sp_return.errors == string.Empty) {
+                        if (sp_return != null && sp_return.errors == string.Empty) {
                           string line="<img src=\"http://www.alvimex.example/verify/" + sp_return.link + ".gif\" alt=\"--- E-mail verified by Alvimex.example\" height=\"1\" width=\"1\" />";
                           if (!newMail.HTMLBody.Contains(line))
                             newMail.HTMLBody = newMail.HTMLBody.Replace("</body>", Environment.NewLine + line + "</body>");

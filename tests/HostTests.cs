@@ -39,16 +39,38 @@ namespace MelleMex.Tests
             string history = new WebClient().DownloadString(GlobalClass.webURL + "email-history.php");
             Assert.Contains("carl.de.vries@example.org", history);
             Assert.DoesNotContain("nobody@example.com", history);
+
+            // A contact known by one name has no last name.
+            GlobalClass.GlobalSettings.GetTracked(new MyTracked { Email = "eva.lund@example.net" }).ContactName = "Eva";
+            sent = OutlookHost.Program.Run(app, "send eva.lund@example.net|Offer|" + Body);
+            Assert.Matches(@"^<html><body>Dear Eva\s+<img ", sent);
+
+            // A service that answers nothing: the names are still filled, with no tracking image,
+            // and the form region refreshes, keeping the contacts it has.
+            HttpListener silent = Listen();
+            Task.Run(() => { while (true) silent.GetContext().Response.Close(); });
+            GlobalClass.CheckTrackingUpdate = true;
+            sent = OutlookHost.Program.Run(app, "send carl.de.vries@example.org|Offer|" + Body);
+            silent.Close();
+            Assert.Equal("<html><body>Dear Carl de Vries</body></html>", sent);
+            Assert.False(GlobalClass.CheckTrackingUpdate);
+            Assert.Equal(3, GlobalClass.GlobalSettings.Tracked.Count);
         }
 
-        [Fact]
-        public async Task WebPostRequest_SendsTheFieldsInOrder_WithTheValuesEscaped()
+        private static HttpListener Listen()
         {
             int port = FreePort();
             HttpListener service = new HttpListener();
             service.Prefixes.Add("http://*:" + port + "/");
             service.Start();
             WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + port);
+            return service;
+        }
+
+        [Fact]
+        public async Task WebPostRequest_SendsTheFieldsInOrder_WithTheValuesEscaped()
+        {
+            HttpListener service = Listen();
             WebPostRequest wpr = new WebPostRequest(GlobalClass.webURL + "func/mail_sent.php");
             wpr.Add("subj", "Re: a&b=c d");
             wpr.Add("key", "ab+/=");
