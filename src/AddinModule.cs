@@ -271,7 +271,7 @@ namespace MelleMex {
       if (e.Message == 16385) {
         bool updateTracking = GlobalClass.CheckTrackingUpdate;
         DateTime timeOfDay = DateTime.Now;
-        if (timeOfDay.Date == GlobalClass.DailyUpdate) {
+        if (timeOfDay.Date >= GlobalClass.DailyUpdate) {
           DateTime time = DateTime.Now;
           GlobalClass.DailyUpdate = time.AddDays(1).Date;
           updateTrackingandDisplay();

@@ -56,6 +56,16 @@ namespace MelleMex.Tests
             Assert.Equal(Account(app, 1), syncItems.SyncTimes.Single().AccountID);
         }
 
+        [Fact]
+        public void TheTimersDailyRefresh_AlsoRunsAfterADayAsleep()
+        {
+            AddinModule module = Start(Outlook(Email));
+            SignIn(FormRegion(module), Key);
+            GlobalClass.DailyUpdate = DateTime.Today.AddDays(-2);
+            module.SendMessage(16385, IntPtr.Zero, IntPtr.Zero);
+            Assert.Equal(DateTime.Today.AddDays(1), GlobalClass.DailyUpdate);
+        }
+
         private static SyncItem Received(string entryId, string sender, DateTime time)
         {
             SyncItem item = new SyncItem();
