@@ -242,6 +242,7 @@ namespace MelleMex {
               }
               Marshal.ReleaseComObject(o);
             }
+            Marshal.ReleaseComObject(restrictItems);
           }
           catch {
             //just catch potential runtime error
@@ -326,9 +327,6 @@ namespace MelleMex {
             Marshal.ReleaseComObject(item);
           }
         }
-
-        if (nameSpace != null)
-          Marshal.ReleaseComObject(nameSpace);
       }
       catch {
         //just catch potential runtime error

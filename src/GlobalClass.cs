@@ -508,7 +508,7 @@ namespace MelleMex
                                         {
                                             if (pProp != IntPtr.Zero)
                                             {
-                                                Marshal.Release(pProp);
+                                                MAPI.MAPIFreeBuffer(pProp);
                                             }
                                             if (pRecipient != IntPtr.Zero)
                                             {
