@@ -133,7 +133,7 @@ namespace MelleMex
         //Converts time to unixstamp
         public static double DateTimeToUnixTimestamp(DateTime dateTime)
         {
-            return (dateTime - new DateTime(1970, 1, 1).ToLocalTime()).TotalSeconds;
+            return (dateTime.ToUniversalTime() - new DateTime(1970, 1, 1)).TotalSeconds;
         }
         //Crops string
         public static string CropString(int length, string myString)
@@ -162,7 +162,7 @@ namespace MelleMex
                 {
                     lastReceived = created;
                     recieved = UnixTimeStampToDateTime(Convert.ToDouble(lastReceived));
-                    recieved.AddDays(-1);
+                    recieved = recieved.AddDays(-1);
                 }
                 else
                 {

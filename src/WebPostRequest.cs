@@ -55,7 +55,10 @@ namespace MelleMex
             // string.
             theResponse = (HttpWebResponse)theRequest.GetResponse();
             StreamReader readStream = new StreamReader (theResponse.GetResponseStream());
-            return readStream.ReadToEnd();
+            string response = readStream.ReadToEnd();
+            readStream.Close();
+            theResponse.Close();
+            return response;
         }
 
         WebRequest theRequest;
