@@ -47,12 +47,9 @@ namespace MelleMex
         {
             get
             {
-                string s =
-                   Path.Combine(Environment.GetFolderPath(
-                      Environment.SpecialFolder.ApplicationData),
-                      "Alvimex");
-
-                return s;
+                return Path.Combine(Environment.GetFolderPath(
+                   Environment.SpecialFolder.ApplicationData),
+                   "Alvimex");
             }
         }
         public string FileName
@@ -268,75 +265,74 @@ namespace MelleMex
                     XmlElement root = doc.CreateElement("Settings");
                     doc.AppendChild(root);
 
-                    // The variable named email holds the Profile section, and each profile entry
-                    // becomes an email child of it.
-                    XmlElement email = doc.CreateElement("Profile");
+                    // Each profile entry becomes an email child of the Profile section.
+                    XmlElement profile = doc.CreateElement("Profile");
 
                     foreach (MySettings item in this.Items)
                     {
-                        XmlElement isms_element = doc.CreateElement("email");
-                        isms_element.InnerText = item.Email;
+                        XmlElement element = doc.CreateElement("email");
+                        element.InnerText = item.Email;
                         XmlAttribute accountAttribute = doc.CreateAttribute("accountid");
                         accountAttribute.Value = item.AccountID;
-                        isms_element.Attributes.Append(accountAttribute);
-                        email.AppendChild(isms_element);
+                        element.Attributes.Append(accountAttribute);
+                        profile.AppendChild(element);
                     }
-                    root.AppendChild(email);
+                    root.AppendChild(profile);
 
                     XmlElement tracked = doc.CreateElement("Tracked");
                     // Every tracked entry is written with all seven attributes, so the next Load
                     // finds each one present, and every field that was loaded round-trips.
                     foreach (MyTracked item in this.Tracked)
                     {
-                        XmlElement isms_element = doc.CreateElement("email");
-                        isms_element.InnerText = item.Email;
+                        XmlElement element = doc.CreateElement("email");
+                        element.InnerText = item.Email;
                         XmlAttribute lastsentAttribute = doc.CreateAttribute("lastsent");
                         lastsentAttribute.Value = item.LastSent;
-                        isms_element.Attributes.Append(lastsentAttribute);
+                        element.Attributes.Append(lastsentAttribute);
                         XmlAttribute lastreceivedAttribute = doc.CreateAttribute("lastreceived");
                         lastreceivedAttribute.Value = item.LastReceived;
-                        isms_element.Attributes.Append(lastreceivedAttribute);
+                        element.Attributes.Append(lastreceivedAttribute);
                         XmlAttribute createdAttribute = doc.CreateAttribute("created");
                         createdAttribute.Value = item.Created;
-                        isms_element.Attributes.Append(createdAttribute);
+                        element.Attributes.Append(createdAttribute);
                         XmlAttribute stageAttribute = doc.CreateAttribute("stage");
                         stageAttribute.Value = item.Stage;
-                        isms_element.Attributes.Append(stageAttribute);
+                        element.Attributes.Append(stageAttribute);
                         XmlAttribute metaAttribute = doc.CreateAttribute("meta");
                         metaAttribute.Value = item.Description;
-                        isms_element.Attributes.Append(metaAttribute);
+                        element.Attributes.Append(metaAttribute);
                         XmlAttribute contactnameAttribute = doc.CreateAttribute("contactname");
                         contactnameAttribute.Value = item.ContactName;
-                        isms_element.Attributes.Append(contactnameAttribute);
-                        XmlAttribute nextnameAttribute = doc.CreateAttribute("nextcontact");
-                        nextnameAttribute.Value = item.NextContact;
-                        isms_element.Attributes.Append(nextnameAttribute);
-                        tracked.AppendChild(isms_element);
+                        element.Attributes.Append(contactnameAttribute);
+                        XmlAttribute nextcontactAttribute = doc.CreateAttribute("nextcontact");
+                        nextcontactAttribute.Value = item.NextContact;
+                        element.Attributes.Append(nextcontactAttribute);
+                        tracked.AppendChild(element);
                     }
                     root.AppendChild(tracked);
 
-                    XmlElement streams = doc.CreateElement("Stages");
+                    XmlElement stages = doc.CreateElement("Stages");
                     // Each stage becomes a stage element whose text is the Stage name, with the
                     // ID, contact, length and next values stored as attributes.
                     foreach (MyStage item in this.Stage)
                     {
-                        XmlElement isms_element = doc.CreateElement("stage");
-                        isms_element.InnerText = item.Stage;
+                        XmlElement element = doc.CreateElement("stage");
+                        element.InnerText = item.Stage;
                         XmlAttribute stageIDAttribute = doc.CreateAttribute("stageid");
                         stageIDAttribute.Value = item.StageID;
-                        isms_element.Attributes.Append(stageIDAttribute);
+                        element.Attributes.Append(stageIDAttribute);
                         XmlAttribute stageContactAttribute = doc.CreateAttribute("stagecontact");
                         stageContactAttribute.Value = item.StageContact;
-                        isms_element.Attributes.Append(stageContactAttribute);
+                        element.Attributes.Append(stageContactAttribute);
                         XmlAttribute stageLengthAttribute = doc.CreateAttribute("stagelength");
                         stageLengthAttribute.Value = item.StageLength;
-                        isms_element.Attributes.Append(stageLengthAttribute);
+                        element.Attributes.Append(stageLengthAttribute);
                         XmlAttribute stageNextAttribute = doc.CreateAttribute("stagenext");
                         stageNextAttribute.Value = item.StageNext;
-                        isms_element.Attributes.Append(stageNextAttribute);
-                        streams.AppendChild(isms_element);
+                        element.Attributes.Append(stageNextAttribute);
+                        stages.AppendChild(element);
                     }
-                    root.AppendChild(streams);
+                    root.AppendChild(stages);
 
                     // The declaration is inserted last, ahead of the root, so it still ends up
                     // first in the file, matching the layout CheckFile creates.
