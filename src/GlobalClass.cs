@@ -43,11 +43,11 @@ namespace MelleMex
             get { return globalHash; }
         }
         //Next Contact
-        private static string nextContactTime = "Today";
+        private static string nextContactRange = "Today";
         public static string NextContactRange
         {
-            get { return nextContactTime; }
-            set { nextContactTime = value; }
+            get { return nextContactRange; }
+            set { nextContactRange = value; }
         }
 
         //Daily Refresh
@@ -140,8 +140,7 @@ namespace MelleMex
         {
             if (myString.Length > length)
             {
-                string cropped = myString.Substring(0, (length-4)) + "...";
-                return cropped;
+                return myString.Substring(0, (length-4)) + "...";
             }
             return (myString);
         }
@@ -157,34 +156,34 @@ namespace MelleMex
 
                 if (lastSent == string.Empty) { lastSent = created; }
 
-                DateTime recieved;
+                DateTime received;
                 if (lastReceived == string.Empty)
                 {
                     lastReceived = created;
-                    recieved = UnixTimeStampToDateTime(Convert.ToDouble(lastReceived));
-                    recieved = recieved.AddDays(-1);
+                    received = UnixTimeStampToDateTime(Convert.ToDouble(lastReceived));
+                    received = received.AddDays(-1);
                 }
                 else
                 {
-                    recieved = UnixTimeStampToDateTime(Convert.ToDouble(lastReceived));
+                    received = UnixTimeStampToDateTime(Convert.ToDouble(lastReceived));
                 }
                 DateTime sent = UnixTimeStampToDateTime(Convert.ToDouble(lastSent));
                 TimeSpan span = DateTime.Now.Date - sent.Date;
 
-                int heard = DateTime.Compare(recieved, sent);
-                int diffrenece;
+                int heard = DateTime.Compare(received, sent);
+                int difference;
                 if (heard <= 0)
                 {
-                    diffrenece = stageLength - span.Days;
+                    difference = stageLength - span.Days;
                 }
                 else
                 {
                     //Heard, last sent does not matter
-                    TimeSpan recieve = recieved.Date - DateTime.Now.Date;
-                    diffrenece = recieve.Days;
+                    TimeSpan receivedSpan = received.Date - DateTime.Now.Date;
+                    difference = receivedSpan.Days;
                 }
 
-                return diffrenece.ToString();
+                return difference.ToString();
             }
             catch
             {
@@ -350,7 +349,7 @@ namespace MelleMex
 
         public static IAddrBook GetAddrBook()
         {
-            if (MAPI.MAPIInitialize(IntPtr.Zero) == 0)
+            if (MAPI.MAPIInitialize(IntPtr.Zero) == MAPI.S_OK)
             {
                 IntPtr lppSession = IntPtr.Zero;
 
@@ -377,7 +376,7 @@ namespace MelleMex
                                 {
                                     IntPtr pAddrBook = IntPtr.Zero;
 
-                                    mapiSession.OpenAddressBook(0, IntPtr.Zero, 1, out pAddrBook);
+                                    mapiSession.OpenAddressBook(0, IntPtr.Zero, MAPI.AB_NO_DIALOG, out pAddrBook);
 
                                     if (pAddrBook != IntPtr.Zero)
                                     {
@@ -440,7 +439,7 @@ namespace MelleMex
                     Marshal.WriteInt32(pName, (int)MAPI.PR_DISPLAY_NAME);
                     Marshal.WriteInt32(new IntPtr(pName.ToInt32() + 4), 0);
                     pEmailAddress = Marshal.StringToHGlobalAnsi(exchangeAddress);
-                    Marshal.WriteInt64(new IntPtr(pName.ToInt32() + 0x8), (long)pEmailAddress.ToInt32());
+                    Marshal.WriteInt64(new IntPtr(pName.ToInt32() + 0x8), pEmailAddress.ToInt32());
                     Marshal.WriteInt32(new IntPtr(pEntries.ToInt32() + 0), 1);
                     Marshal.WriteInt32(new IntPtr(pEntries.ToInt32() + 4), 0);
                     Marshal.WriteInt32(new IntPtr(pEntries.ToInt32() + 8), 1);
@@ -452,21 +451,18 @@ namespace MelleMex
                         int retVal = 99999;
                         try
                         {
-                            retVal = objAddressBook.ResolveName(0, 0x00000008, null, pEntries);
+                            retVal = objAddressBook.ResolveName(0, MAPI.MAPI_DIALOG, null, pEntries);
                         }
                         catch { }
-                        if (retVal == 0)
+                        if (retVal == MAPI.S_OK)
                         {
-                            SPropValue pval = new SPropValue();
-
-
                             int cValues = Marshal.ReadInt32(new IntPtr(pEntries.ToInt32() + 8));
                             IntPtr result = new IntPtr(Marshal.ReadInt32(new IntPtr(pEntries.ToInt32() + 12)));
 
                             for (int i = 0; i < cValues; i++)
                             {
 
-                                pval = (GlobalClass.SPropValue)System.Runtime.InteropServices.Marshal.PtrToStructure(new System.IntPtr(result.ToInt32() + (0x10 * i)), typeof(GlobalClass.SPropValue));
+                                SPropValue pval = (SPropValue)Marshal.PtrToStructure(new IntPtr(result.ToInt32() + (0x10 * i)), typeof(SPropValue));
 
                                 if (pval.ulPropTag == MAPI.PR_ENTRYID)
                                 {
@@ -476,13 +472,13 @@ namespace MelleMex
                                     uint pulValue = (uint)(pval.Value & 0xFFFFFFFF);
                                     IntPtr pulValueHigh = (IntPtr)(pval.Value >> 32);
 
-                                    if (objAddressBook.OpenEntry(pulValue, pulValueHigh, IntPtr.Zero, 0, out pulObjType, out pRecipient) == 0)
+                                    if (objAddressBook.OpenEntry(pulValue, pulValueHigh, IntPtr.Zero, 0, out pulObjType, out pRecipient) == MAPI.S_OK)
                                     {
 
                                         try
                                         {
 
-                                            if (GlobalClass.MAPI.HrGetOneProp(pRecipient, MAPI.PR_EMS_AB_PROXY_ADDRESSES, out pProp) == 0)
+                                            if (MAPI.HrGetOneProp(pRecipient, MAPI.PR_EMS_AB_PROXY_ADDRESSES, out pProp) == MAPI.S_OK)
                                             {
                                                 IntPtr prop = IntPtr.Zero;
                                                 SPropValue pProps = (SPropValue)Marshal.PtrToStructure(pProp, typeof(SPropValue));
