@@ -112,7 +112,7 @@ namespace MelleMex {
 
     // the member is used to get the reference to the instance of the add-in
     // be sure that the member is declared as static
-    public static AddinModule CurrentInstance {
+    public static new AddinModule CurrentInstance {
       get {
         return ADXAddinModule.CurrentInstance as AddinModule;
       }
@@ -195,7 +195,7 @@ namespace MelleMex {
           LastReceivedDate = DateTime.MinValue;
           ScanFolder(accountFolder, findSyncTimes.LatestTime, accountFolder.EntryID);
         }
-        //check to see if any new sent mail was found in each account
+        //check to see if any new received mail was found in each account
         if (LastReceivedDate > DateTime.MinValue) {
           syncItems.SetSyncTime(LastReceivedDate, accountFolder.EntryID);
           syncItems.Save();
@@ -271,10 +271,8 @@ namespace MelleMex {
     private void AddinModule_OnSendMessage(object sender, ADXSendMessageEventArgs e) {
       if (e.Message == 16385) {
         bool updateTracking = GlobalClass.CheckTrackingUpdate;
-        DateTime timeOfDay = DateTime.Now;
-        if (timeOfDay.Date >= GlobalClass.DailyUpdate) {
-          DateTime time = DateTime.Now;
-          GlobalClass.DailyUpdate = time.AddDays(1).Date;
+        if (DateTime.Now.Date >= GlobalClass.DailyUpdate) {
+          GlobalClass.DailyUpdate = DateTime.Now.AddDays(1).Date;
           updateTrackingandDisplay();
         }
 
@@ -308,20 +306,20 @@ namespace MelleMex {
           if (item != null) {
             if (item is MailItem) {
               MailItem mail = (MailItem)item;
-              SyncItem isyncItem = new SyncItem();
-              isyncItem.EntryID = mail.EntryID;
-              isyncItem.SenderSubject = mail.Subject;
-              isyncItem.ReceivedTime = mail.ReceivedTime;
-              isyncItem.AccountID = GetItemAccountID(item);
-              isyncItem.SenderEmailAddress = mail.GetType().InvokeMember("SenderEmailAddress", BindingFlags.GetProperty, null, mail, null).ToString();
-              if (isyncItem.SenderEmailAddress.Contains("/")) {
-                isyncItem.SenderEmailAddress = GlobalClass.GetSMTPAddress(isyncItem.SenderEmailAddress);
+              SyncItem syncItem = new SyncItem();
+              syncItem.EntryID = mail.EntryID;
+              syncItem.SenderSubject = mail.Subject;
+              syncItem.ReceivedTime = mail.ReceivedTime;
+              syncItem.AccountID = GetItemAccountID(item);
+              syncItem.SenderEmailAddress = mail.GetType().InvokeMember("SenderEmailAddress", BindingFlags.GetProperty, null, mail, null).ToString();
+              if (syncItem.SenderEmailAddress.Contains("/")) {
+                syncItem.SenderEmailAddress = GlobalClass.GetSMTPAddress(syncItem.SenderEmailAddress);
               }
-              else if (isyncItem.SenderEmailAddress == string.Empty || isyncItem.SenderEmailAddress == null) {
-                isyncItem.SenderEmailAddress = "unknown";
+              else if (syncItem.SenderEmailAddress == string.Empty || syncItem.SenderEmailAddress == null) {
+                syncItem.SenderEmailAddress = "unknown";
               }
-              isyncItem.SenderName = mail.SenderName;
-              syncItems.Add(isyncItem);
+              syncItem.SenderName = mail.SenderName;
+              syncItems.Add(syncItem);
               syncItems.Save();
             }
             Marshal.ReleaseComObject(item);
@@ -377,7 +375,7 @@ namespace MelleMex {
         receivedByName = mail.ReceivedByName;
       }
 
-      if (!sent || (sent && ((receivedByName != null && receivedByName == string.Empty) || receivedByName == null))) {
+      if (!sent || string.IsNullOrEmpty(receivedByName)) {
         return true;
       }
       else {
