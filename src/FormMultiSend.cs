@@ -251,8 +251,8 @@ namespace MelleMex
         {
             List<string> lstMail = ADXOlForm2.EmailMultiList;
 
-            HtmlElement htmlRecepient = webBrowser1.Document.GetElementById("divEmails");
-            string htmlRecepientValue = "";
+            HtmlElement htmlRecipient = webBrowser1.Document.GetElementById("divEmails");
+            string htmlRecipientValue = "";
 
             for (int i = 0; i < lstMail.Count; i++)
             {
@@ -261,17 +261,17 @@ namespace MelleMex
 
                 MyTracked myIndTracked = GlobalClass.GlobalSettings.GetTracked(myTracked);
 
-                htmlRecepientValue = htmlRecepientValue + "<li class=\"vcard\">" + Environment.NewLine;
-                htmlRecepientValue = htmlRecepientValue + "<h5 class=\"fn\">";
-                htmlRecepientValue = htmlRecepientValue + System.Net.WebUtility.HtmlEncode(myIndTracked.ContactName);
-                htmlRecepientValue = htmlRecepientValue + "</h5>" + Environment.NewLine;
-                htmlRecepientValue = htmlRecepientValue + "<h6><a href=\"#\" class=\"email\">";
-                htmlRecepientValue = htmlRecepientValue + System.Net.WebUtility.HtmlEncode(myIndTracked.Email);
-                htmlRecepientValue = htmlRecepientValue + "</a></h6>" + Environment.NewLine;
-                htmlRecepientValue = htmlRecepientValue + "</li>" + Environment.NewLine;
+                htmlRecipientValue = htmlRecipientValue + "<li class=\"vcard\">" + Environment.NewLine;
+                htmlRecipientValue = htmlRecipientValue + "<h5 class=\"fn\">";
+                htmlRecipientValue = htmlRecipientValue + System.Net.WebUtility.HtmlEncode(myIndTracked.ContactName);
+                htmlRecipientValue = htmlRecipientValue + "</h5>" + Environment.NewLine;
+                htmlRecipientValue = htmlRecipientValue + "<h6><a href=\"#\" class=\"email\">";
+                htmlRecipientValue = htmlRecipientValue + System.Net.WebUtility.HtmlEncode(myIndTracked.Email);
+                htmlRecipientValue = htmlRecipientValue + "</a></h6>" + Environment.NewLine;
+                htmlRecipientValue = htmlRecipientValue + "</li>" + Environment.NewLine;
             }
 
-            htmlRecepient.InnerHtml = htmlRecepientValue;
+            htmlRecipient.InnerHtml = htmlRecipientValue;
         }
 
         /// <summary>
@@ -292,8 +292,7 @@ namespace MelleMex
 
             for (int i = 0; i < lstMail.Count; i++)
             {
-                Outlook._MailItem eMail = null;
-                eMail = olApplication.CreateItem(Outlook.OlItemType.olMailItem) as Outlook._MailItem;
+                Outlook._MailItem eMail = olApplication.CreateItem(Outlook.OlItemType.olMailItem) as Outlook._MailItem;
                 eMail.Subject = strMessageSubject;
                 // Display comes before HTMLBody is read, so the composed text is placed ahead of
                 // whatever HTML body the displayed item already holds.
